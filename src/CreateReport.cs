@@ -19,6 +19,17 @@ namespace UDOReport
         SAPbobsCOM.Company OCompany;
         SAPbobsCOM.Recordset oRs;
   
+        /// <summary>
+        /// Connects to the client, shows the setup form and listens for the client's events.
+        /// </summary>
+        public CreateReport()
+        {
+            SetApplication();
+            CreateMySimpleForm();
+            oForm.Visible = true;
+            SBO_Application.ItemEvent += SBO_Application_ItemEvent;
+            SBO_Application.LayoutKeyEvent += LayoutKeyEvent;
+        }
 
         /// <summary>
         /// Connects to the running client through the UI API, then reuses that session's company
@@ -59,11 +70,10 @@ namespace UDOReport
             // untouched.
             if (pVal.EventType == BoEventTypes.et_FORM_ACTIVATE && pVal.FormUID.Contains("UDO_F_"))
             {
-                // Strips every digit and hyphen, then swaps the prefix, turning a form UID into
-                // its form type. For example "UDO_F_ABC-12" becomes "UDO_F_ABC" and then
-                // "UDO_FT_ABC". Digits inside the object's own name are dropped too, so "UDO_F_X2"
-                // yields "UDO_FT_X".
-                string str = Regex.Replace(FormUID, @"[\d-]", string.Empty);
+                // Strips the trailing "-<n>" instance number, then swaps the prefix, turning a form
+                // UID into its form type. For example "UDO_F_X2-1" becomes "UDO_F_X2" and then
+                // "UDO_FT_X2".
+                string str = Regex.Replace(FormUID, @"-\d+$", string.Empty);
                 str = str.Replace("UDO_F_", "UDO_FT_");
                 // Count 1 selects the first open instance of that form type.
                 oForm = SBO_Application.Forms.GetForm(str, 1);
@@ -153,6 +163,11 @@ namespace UDOReport
                 }
 
             }
+            // Ok on the setup form saves its mapping while the form is still open.
+            if (pVal.EventType == BoEventTypes.et_ITEM_PRESSED && pVal.BeforeAction && pVal.ItemUID == "1" && pVal.FormTypeEx == "UDOReport.VVUR")
+            {
+                ButtonClick(pVal.FormTypeCount);
+            }
 
             BubbleEvent = true;
         }
@@ -163,7 +178,7 @@ namespace UDOReport
         /// </summary>
         private void LayoutKeyEvent(ref SAPbouiCOM.LayoutKeyInfo eventInfo, out bool BubbleEvent)
         {
-            string str = Regex.Replace(eventInfo.FormUID, @"[\d-]", string.Empty);
+            string str = Regex.Replace(eventInfo.FormUID, @"-\d+$", string.Empty);
             str = str.Replace("UDO_F_", "UDO_FT_");
             oForm = SBO_Application.Forms.GetForm(str, 1);
             if (!CheckUDT("VVUR_Table"))
@@ -186,6 +201,10 @@ namespace UDOReport
                 {
                     strReportpath = ((Object)oRs.Fields.Item(0).Value).ToString();
                     strLayoutname = ((Object)oRs.Fields.Item(1).Value).ToString();
+                    if (oRs.RecordCount == 0)
+                    {
+                        break;
+                    }
                 } while (oRs.EoF);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(UDT);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(oRs);
@@ -249,7 +268,7 @@ namespace UDOReport
             SAPbouiCOM.FormCreationParams oCreationPackage = null;
             oCreationPackage = (SAPbouiCOM.FormCreationParams)SBO_Application.CreateObject(SAPbouiCOM.BoCreatableObjectType.cot_FormCreationParams);
             oCreationPackage.BorderStyle = SAPbouiCOM.BoFormBorderStyle.fbs_FixedNoTitle;
-            oCreationPackage.FormType = "Myform_new";
+            oCreationPackage.FormType = "UDOReport.VVUR";
             oCreationPackage.UniqueID = "Form1";
 
 
@@ -260,6 +279,8 @@ namespace UDOReport
 
             //3. Adding a DataSource
             oForm.DataSources.UserDataSources.Add("EditSource", SAPbouiCOM.BoDataType.dt_LONG_TEXT, 20);
+            oForm.DataSources.UserDataSources.Add("EditSource2", SAPbouiCOM.BoDataType.dt_LONG_TEXT, 20);
+            oForm.DataSources.UserDataSources.Add("EditSource3", SAPbouiCOM.BoDataType.dt_LONG_TEXT, 20);
 
 
             //4. Setting the form properties
@@ -354,7 +375,7 @@ namespace UDOReport
             //Edit text item requires us to cast the specific as an EdiText.
             oEditText = ((SAPbouiCOM.EditText)(oItem.Specific));
             //Binding it to the datasource
-            oEditText.DataBind.SetBound(true, "", "EditSource");
+            oEditText.DataBind.SetBound(true, "", "EditSource2");
             oEditText.String = "";
 
             oItem = oForm.Items.Add("EditText3", SAPbouiCOM.BoFormItemTypes.it_EDIT);
@@ -365,7 +386,7 @@ namespace UDOReport
             //Edit text item requires us to cast the specific as an EdiText.
             oEditText = ((SAPbouiCOM.EditText)(oItem.Specific));
             //Binding it to the datasource
-            oEditText.DataBind.SetBound(true, "", "EditSource");
+            oEditText.DataBind.SetBound(true, "", "EditSource3");
             oEditText.String = "";
             oItem.DisplayDesc = true;
 
