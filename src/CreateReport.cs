@@ -47,14 +47,16 @@ namespace UDOReport
 
             SBO_Application = SboGuiApi.GetApplication(-1);   
             OCompany = (SAPbobsCOM.Company)SBO_Application.Company.GetDICompany();
-            // A nonzero result means the DI connection failed; the error code and message are
-            // fetched but only held in locals.
+            // A nonzero result means the DI connection failed; the message is shown and the add-on
+            // ends, since every later data call needs the company.
             int res = OCompany.Connect();
                 if (res != 0)
                 {
                 int errCode;
                 string errMsg;
                 OCompany.GetLastError(out errCode, out errMsg);
+                SBO_Application.MessageBox(errMsg);
+                System.Environment.Exit(1);
                 }   
         }
 
@@ -149,13 +151,14 @@ namespace UDOReport
                         }
                     } while (!oRs.EoF);
                     // A new report type, layout and template are registered only when no parameter
-                    // row exists for this form type. Otherwise the stored type code is reapplied,
-                    // so re-activating a form does not register a second type.
-                    if (countFormname != "Error")
+                    // row exists for this form type and VVUR_Table maps it to an existing report
+                    // file. A stored type code is reapplied, so re-activating a form does not
+                    // register a second type.
+                    if (countFormname != "Error" && File.Exists(strReportpath))
                     {
                         AddReport(str, strLayoutname, strReportpath);
                     }
-                    else
+                    else if (countFormname == "Error")
                     {
                         oForm.ReportType = countTypecode;
                     }
@@ -241,11 +244,11 @@ namespace UDOReport
                         break;
                     }
                 } while (!oRs.EoF);
-                if (countFormname != "Error")
+                if (countFormname != "Error" && File.Exists(strReportpath))
                 {
                     AddReport(str, strLayoutname, strReportpath);
                 }
-                else
+                else if (countFormname == "Error")
                 {
                     oForm.ReportType = countTypecode;
                 }
@@ -432,8 +435,7 @@ namespace UDOReport
             reportLayout.Author = OCompany.UserName;
             reportLayout.Category = ReportLayoutCategoryEnum.rlcCrystal;
             // Every ".rpt" in the path is removed, and the directory part is kept, so
-            // "C:\r\inv.rpt" becomes "C:\r\inv". The same value is used as the Code of the
-            // VVUR_Param row, so registering the same path twice hits a duplicate key.
+            // "C:\r\inv.rpt" becomes "C:\r\inv".
             reportLayout.Name = reportpath.Replace(".rpt","");
             reportLayout.TypeCode = reportTypeParams.TypeCode;
             SAPbobsCOM.ReportLayoutParams reportLayoutParams = oReportLayoutsService.AddReportLayout(reportLayout);
@@ -502,7 +504,8 @@ namespace UDOReport
             }
             SAPbobsCOM.UserTable oUserTable;
             oUserTable = OCompany.UserTables.Item("VVUR_Param");
-            oUserTable.Code = reportLayout.Name;
+            // The form name keys the row: one row per form, however long or shared its report path.
+            oUserTable.Code = formname;
             oUserTable.Name = AddonName;
             oUserTable.UserFields.Fields.Item("U_ReportName").Value = reportLayout.Name;
             // Storing the type code lets later activations reuse it instead of calling AddReport
@@ -626,16 +629,16 @@ namespace UDOReport
                         oUserFieldMD.Name = "UDOFormname";
                         oUserFieldMD.Description = "UDOFormname";
                         retval = oUserFieldMD.Add();
-                        if (retval == 0)
-                        {
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(oUserFieldMD);
-                        }
                     }
+                    // The metadata object is released whichever field failed, so later metadata
+                    // calls are not blocked.
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(oUserFieldMD);
                     // "Done" is returned once the first field succeeds, even if a later one
                     // failed.
                     return "Done";
                 }
-                else return "error number" + retval;
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(oUserFieldMD);
+                return "error number" + retval;
             }
             else
             {
@@ -665,14 +668,12 @@ namespace UDOReport
                         oUserFieldMD.Name = "FormName";
                         oUserFieldMD.Description = "FormName";
                         retval = oUserFieldMD.Add();
-                        if (retval == 0)
-                        {
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(oUserFieldMD);
-                        }
                     }
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(oUserFieldMD);
                     return "Done";
                 }
-                else return "error number" + retval;
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(oUserFieldMD);
+                return "error number" + retval;
             }
 
         }
@@ -699,7 +700,7 @@ namespace UDOReport
             }
             SAPbobsCOM.UserTable UDT = OCompany.UserTables.Item("VVUR_Table");
             // The layout name becomes the row key, so saving the same layout name twice makes Add
-            // fail.
+            // fail, and the user is shown why.
             UDT.Code = strlayoutname;
             UDT.Name = strlayoutname;
             UDT.UserFields.Fields.Item("U_ReportPath").Value = strreportpath;
@@ -708,6 +709,13 @@ namespace UDOReport
             // derive from the form UID.
             UDT.UserFields.Fields.Item("U_UDOFormname").Value = "UDO_FT_"+udoname;
             int retval = UDT.Add();
+            if (retval != 0)
+            {
+                int errCode;
+                string errMsg;
+                OCompany.GetLastError(out errCode, out errMsg);
+                SBO_Application.MessageBox(errMsg);
+            }
             System.Runtime.InteropServices.Marshal.ReleaseComObject(UDT);
         }
 

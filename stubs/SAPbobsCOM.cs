@@ -86,7 +86,8 @@ namespace SAPbobsCOM
             return oCommand;
         }
 
-        // Runs a statement that the caller reports by result: 0 when done, nonzero when the database refuses it.
+        // Runs a statement that the caller reports by result: 0 when done, nonzero when the database refuses it,
+        // whose reason GetLastError then gives.
         internal int Try(string sql, params object[] values)
         {
             try
@@ -94,9 +95,10 @@ namespace SAPbobsCOM
                 Command(sql, values).ExecuteNonQuery();
                 return 0;
             }
-            catch (SqliteException)
+            catch (SqliteException ex)
             {
-                return -1;
+                sLastError = ex.Message;
+                return iLastError = -1;
             }
         }
 

@@ -64,6 +64,13 @@ namespace SAPbouiCOM
             return new FormCreationParams();
         }
 
+        // The message box's text is printed on standard output, and the user answers with its first button.
+        public int MessageBox(string text)
+        {
+            Console.WriteLine(text);
+            return 1;
+        }
+
         // At the first idle moment of the message loop, takes the user's actions from standard input,
         // then closes the client, so that the add-on's Application.Run() returns.
         internal void ReadInput(object sender, EventArgs e)

@@ -60,7 +60,7 @@ namespace UDOReport.Tests
         {
             string sTypeCode = oApp.Forms.Item("UDO_F_X2-1").ReportType;
             Assert.Equal(sTypeCode + "|InvoiceLayout|" + reportPath.Replace(".rpt", "") + "|52505400FF|UDO_FT_X2\n",
-                Query("SELECT t.TypeCode, t.TypeName, d.DocName, hex(d.Template), p.U_FormName FROM RTYP t JOIN RDOC d ON d.DocCode = t.DefaultReportLayout JOIN [@VVUR_Param] p ON p.Code = d.DocName AND p.U_TypeCode = t.TypeCode"));
+                Query("SELECT t.TypeCode, t.TypeName, d.DocName, hex(d.Template), p.U_FormName FROM RTYP t JOIN RDOC d ON d.DocCode = t.DefaultReportLayout JOIN [@VVUR_Param] p ON p.U_ReportName = d.DocName AND p.U_TypeCode = t.TypeCode"));
             Assert.Equal("1|1|1\n", Query("SELECT (SELECT COUNT(*) FROM RTYP), (SELECT COUNT(*) FROM RDOC), (SELECT COUNT(*) FROM [@VVUR_Param])"));
         }
 
@@ -81,16 +81,21 @@ namespace UDOReport.Tests
         }
 
         [Fact]
-        public void Save_StoresMapping_AndKeepsTheFirstRowOfALayoutName()
+        public void Save_StoresMapping_AndKeepsTheFirstRowOfALayoutName_TellingTheUser()
         {
             SAPbouiCOM.Application oApp = Start();
             Save(oApp, "InvoiceLayout", "inv.rpt", "X2");
+            TextWriter oStdOut = Console.Out;
+            StringWriter oShown = new StringWriter();
+            Console.SetOut(oShown);
             Save(oApp, "InvoiceLayout", "other.rpt", "Y");
+            Console.SetOut(oStdOut);
             Assert.Equal("InvoiceLayout|InvoiceLayout|inv.rpt|InvoiceLayout|UDO_FT_X2\n", Query("SELECT * FROM [@VVUR_Table]"));
+            Assert.Contains("UNIQUE constraint failed", oShown.ToString());
         }
 
         [Fact]
-        public void Activate_RegistersReportForUdoCodeWithDigit_AndLaterReusesItsTypeCode()
+        public void Activate_RegistersReportForUdoCodeWithDigit_AndLaterReusesItsTypeCode_EvenForASharedReport()
         {
             SAPbouiCOM.Application oApp = Start();
             string sPath = WriteReport();
@@ -100,16 +105,22 @@ namespace UDOReport.Tests
             oApp.Do("activate UDO_F_X2-1 UDO_FT_X2");
             AssertRegistered(oApp, sPath);
             Assert.Equal(sTypeCode, oApp.Forms.Item("UDO_F_X2-1").ReportType);
+            Save(oApp, "OrderLayout", sPath, "Y");
+            oApp.Do("activate UDO_F_Y-1 UDO_FT_Y");
+            oApp.Do("activate UDO_F_Y-1 UDO_FT_Y");
+            Assert.Equal("2|2\n", Query("SELECT (SELECT COUNT(*) FROM RTYP), (SELECT COUNT(*) FROM [@VVUR_Param])"));
         }
 
         [Fact]
-        public void LayoutKey_Registers_AfterActivationsThatLeaveOtherFormsAloneAndOnlyCreateTheTable()
+        public void LayoutKey_Registers_AfterActivationsThatLeaveOtherAndUnmappedFormsAloneAndOnlyCreateTheTable()
         {
             SAPbouiCOM.Application oApp = Start();
             oApp.Do("activate Other-1 Other");
             Assert.Equal("", Query("SELECT name FROM sqlite_master WHERE name LIKE '@%'"));
             oApp.Do("activate UDO_F_X2-1 UDO_FT_X2");
             Assert.Equal("@VVUR_Table|0\n", Query("SELECT name, (SELECT COUNT(*) FROM RTYP) FROM sqlite_master WHERE name LIKE '@%'"));
+            oApp.Do("activate UDO_F_Z-1 UDO_FT_Z");
+            oApp.Do("layout UDO_F_Z-1");
             string sPath = WriteReport();
             Save(oApp, "InvoiceLayout", sPath, "X2");
             oApp.Do("layout UDO_F_X2-1");
