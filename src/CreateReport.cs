@@ -556,12 +556,12 @@ namespace UDOReport
         /// </summary>
         public bool CheckUDT(string UDT)
         {
-            SAPbobsCOM.UserTable taki;
+            SAPbobsCOM.UserTable oUserTable;
             bool retval = false;
             try
             {
-                taki = OCompany.UserTables.Item(UDT);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(taki);
+                oUserTable = OCompany.UserTables.Item(UDT);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(oUserTable);
                 retval = true;
             }
             catch (Exception ex)
