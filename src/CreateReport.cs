@@ -102,8 +102,8 @@ namespace UDOReport
                     // matching row's path and layout name.
                     do 
                     {
-                        strReportpath = ((Object)oRs.Fields.Item(0).Value).ToString();
-                        strLayoutname = ((Object)oRs.Fields.Item(1).Value).ToString();
+                        strReportpath = oRs.Fields.Item(0).Value.ToString();
+                        strLayoutname = oRs.Fields.Item(1).Value.ToString();
 
                         if (oRs.RecordCount == 0)
                         {
@@ -129,8 +129,8 @@ namespace UDOReport
                     string countTypecode = "";
                     do
                     {
-                        countFormname = ((Object)oRs.Fields.Item(0).Value).ToString();
-                        countTypecode = ((Object)oRs.Fields.Item(1).Value).ToString();
+                        countFormname = oRs.Fields.Item(0).Value.ToString();
+                        countTypecode = oRs.Fields.Item(1).Value.ToString();
                         // COUNT always yields an integer, so this parse only sees numeric text.
                         int checkcountFormname = int.Parse(countFormname);
                         if (checkcountFormname != 0)
@@ -202,8 +202,8 @@ namespace UDOReport
                 var strLayoutname = "";
                 do
                 {
-                    strReportpath = ((Object)oRs.Fields.Item(0).Value).ToString();
-                    strLayoutname = ((Object)oRs.Fields.Item(1).Value).ToString();
+                    strReportpath = oRs.Fields.Item(0).Value.ToString();
+                    strLayoutname = oRs.Fields.Item(1).Value.ToString();
                     if (oRs.RecordCount == 0)
                     {
                         break;
@@ -227,8 +227,8 @@ namespace UDOReport
                 string countTypecode = "";
                 do
                 {
-                    countFormname = ((Object)oRs.Fields.Item(0).Value).ToString();
-                    countTypecode = ((Object)oRs.Fields.Item(1).Value).ToString();
+                    countFormname = oRs.Fields.Item(0).Value.ToString();
+                    countTypecode = oRs.Fields.Item(1).Value.ToString();
                     int checkcountFormname = int.Parse(countFormname);
                     if (checkcountFormname != 0)
                     {
@@ -452,8 +452,8 @@ namespace UDOReport
             blobParams.Table = "RDOC";
             blobParams.Field = "Template";
             SAPbobsCOM.BlobTableKeySegment oKeySegment = blobParams.BlobTableKeySegments.Add();
-            (oKeySegment).Name = "DocCode";
-            (oKeySegment).Value = reportLayoutParams.LayoutCode;
+            oKeySegment.Name = "DocCode";
+            oKeySegment.Value = reportLayoutParams.LayoutCode;
             System.IO.FileStream oFile;
             // FileMode.Open throws if the file does not exist. The whole file is loaded into
             // memory, and the int cast limits it to under 2 GB.
@@ -684,11 +684,11 @@ namespace UDOReport
             // to read.
             oForm = SBO_Application.Forms.GetForm("UDOReport.VVUR", count);
             SAPbouiCOM.EditText oEditText = ((SAPbouiCOM.EditText)(oForm.Items.Item("EditText1").Specific));
-            string strlayoutname = oEditText.Value.ToString();
+            string strlayoutname = oEditText.Value;
             oEditText = ((SAPbouiCOM.EditText)(oForm.Items.Item("EditText2").Specific));
-            string strreportpath = oEditText.Value.ToString();
+            string strreportpath = oEditText.Value;
             oEditText = ((SAPbouiCOM.EditText)(oForm.Items.Item("EditText3").Specific));
-            string udoname = oEditText.Value.ToString();
+            string udoname = oEditText.Value;
             System.Runtime.InteropServices.Marshal.ReleaseComObject(oEditText);
             if (!CheckUDT("VVUR_Table"))
             {
