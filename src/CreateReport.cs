@@ -145,7 +145,7 @@ namespace UDOReport
                         {
                             oRs.MoveNext();
                         }
-                        catch (Exception exc)
+                        catch (Exception)
                         {
                             break;
                         }
@@ -239,7 +239,7 @@ namespace UDOReport
                     {
                         oRs.MoveNext();
                     }
-                    catch (Exception exc)
+                    catch (Exception)
                     {
                         break;
                     }
@@ -472,8 +472,6 @@ namespace UDOReport
             OCompany.GetCompanyService().SetBlob(blobParams, imageBlob);
 
             //get the form unique ID, retrying while the form cannot be found yet
-            string exception;
-
 
             // Retries with no limit or delay until the form can be fetched. If the form never
             // appears, the client stays blocked here.
@@ -484,9 +482,8 @@ namespace UDOReport
                     oForm = SBO_Application.Forms.GetForm(formname, 1);
                     break;
                 }
-                catch (Exception exe)
+                catch (Exception)
                 {
-                    exception = exe.Message;
                 }
             }
             oForm.ReportType = reportType.TypeCode;
@@ -514,7 +511,7 @@ namespace UDOReport
             // The form name stored here is the "UDO_FT_" type name that the event handlers query
             // against.
             oUserTable.UserFields.Fields.Item("U_FormName").Value = formname;
-            var result1 = oUserTable.Add();
+            oUserTable.Add();
             System.Runtime.InteropServices.Marshal.ReleaseComObject(oReportTypesService);
             System.Runtime.InteropServices.Marshal.ReleaseComObject(oReportLayoutsService);
 
@@ -544,7 +541,7 @@ namespace UDOReport
                 oForm = SBO_Application.Forms.Item(formuid);
                 retval = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 retval = false;
             }
@@ -564,7 +561,7 @@ namespace UDOReport
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(oUserTable);
                 retval = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 retval = false;
             }
